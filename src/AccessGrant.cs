@@ -1,0 +1,19 @@
+namespace Cyrodor.UserManagement.AspNetCore;
+
+public sealed record AccessGrant(
+    string Subject,
+    string[] Capabilities,
+    MenuEntry[]? Menu = null,
+    DateTimeOffset? ValidUntil = null,
+    Guid? LocalUserId = null,
+    int[]? RoleIds = null)
+{
+    private HashSet<string>? set;
+
+    /// <summary>
+    /// the ordinal set is built on the first call and reused; null Capabilities means none, and
+    /// matching is case-sensitive
+    /// </summary>
+    public bool Has(string capability) =>
+        (set ??= new HashSet<string>(Capabilities ?? [], StringComparer.Ordinal)).Contains(capability);
+}
