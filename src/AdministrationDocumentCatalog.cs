@@ -33,4 +33,5 @@ public sealed record PermissionPresentation(
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? ParentPageKey = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Label = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] int Order = 0,
-    bool Assignable = true);
+    bool Assignable = true,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] bool Hidden = false);

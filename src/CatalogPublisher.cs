@@ -47,10 +47,10 @@ internal sealed class CatalogPublisher(IHttpClientFactory clients, IOptions<User
                 // attempt, so a file that is not there yet is retried.
                 string catalog = built ?? await File.ReadAllTextAsync(app.Publisher.CatalogPath!, stopping);
                 using var client = clients.CreateClient(TokenClientName);
-                using var request = new HttpRequestMessage(HttpMethod.Put, app.AuthorityAddress!.TrimEnd('/') + "/internal/catalogs/" + app.System);
-                // A fresh token is fetched on each attempt. The response body is used verbatim as
-                // the bearer token.
-                request.Headers.Authorization = new ("Bearer", await client.GetStringAsync(app.Publisher.TokenEndpoint, stopping));
+                using var request = new HttpRequestMessage(HttpMethod.Put, app.ServiceUrl.TrimEnd('/') + "/internal/catalogs/" + app.System);
+                // A fresh client-credentials token of the publisher's client is fetched on each
+                // attempt.
+                request.Headers.Authorization = new ("Bearer", await ServiceAccountToken.RequestAsync(clients, app, stopping));
                 request.Content = new StringContent(catalog, Encoding.UTF8, "application/json");
                 using var response = await client.SendAsync(request, stopping);
                 // Throwing HttpRequestException lets the retry filter handle error statuses.

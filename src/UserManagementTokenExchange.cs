@@ -22,6 +22,15 @@ public sealed record ExchangedTokens(
     DateTimeOffset? RefreshExpiresAt);
 
 /// <summary>
+/// Unavailable: the broker could not be reached or answered without a token; Rejected: it refused.
+/// </summary>
+public enum TokenExchangeFailure
+{
+    Unavailable,
+    Rejected,
+}
+
+/// <summary>
 /// Why an exchange did not yield tokens.
 /// </summary>
 public sealed class TokenExchangeException : Exception

@@ -1,0 +1,9 @@
+namespace Cyrodor.UserManagement.AspNetCore;
+
+public enum AccessOutcome
+{
+    Granted,
+    Unauthenticated,
+    Denied,
+    Unavailable,
+}
