@@ -41,7 +41,7 @@ public sealed class TestApp : IAsyncDisposable
     public const string Authority = "https://id.example/realms/test";
     static readonly RsaSecurityKey Key = new(RSA.Create(2048));
 
-    public Server Server { get; } = new();
+    public Server Server { get; private init; } = new();
     public Clock Clock { get; } = new();
     public WebApplication App { get; private set; } = null!;
 
@@ -52,18 +52,16 @@ public sealed class TestApp : IAsyncDisposable
         ["UserManagement:ServiceUrl"] = "https://um.example",
     };
 
-    public static async Task<TestApp> StartAsync(Dictionary<string, string?>? settings = null, Action<IServiceCollection>? services = null)
+    /// <summary>A server handed in answers from the start, as a hosted service may call it then.</summary>
+    public static async Task<TestApp> StartAsync(Dictionary<string, string?>? settings = null, Action<IServiceCollection>? services = null,
+        Server? server = null)
     {
-        var test = new TestApp();
+        var test = new TestApp { Server = server ?? new() };
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ApplicationName = typeof(TestApp).Assembly.GetName().Name });
         builder.WebHost.UseTestServer();
         builder.Configuration.AddInMemoryCollection(settings ?? Settings());
         var section = builder.Configuration.GetSection("UserManagement");
-        builder.Services.AddSingleton<TimeProvider>(test.Clock);
-        builder.Services.AddUserManagement(section);
-        foreach (var name in new[] { UserManagementAccessClient.HttpClientName, $"{UserManagementAccessClient.HttpClientName}.Token",
-            UserManagementTokenExchange.HttpClientName })
-            builder.Services.AddHttpClient(name).ConfigurePrimaryHttpMessageHandler(() => test.Server);
+        Join(builder.Services, section, test.Server, test.Clock);
         builder.Services.AddAuthentication().AddUserManagementJwtBearer(section, options =>
         {
             options.Configuration = new OpenIdConnectConfiguration { Issuer = Authority };
@@ -83,6 +81,17 @@ public sealed class TestApp : IAsyncDisposable
             .WithName("reports");
         await app.StartAsync();
         return test;
+    }
+
+    /// <summary>AddUserManagement over the settings, its named HttpClients answered by the server.</summary>
+    public static IServiceCollection Join(IServiceCollection services, IConfiguration section, Server server, TimeProvider clock)
+    {
+        services.AddSingleton(clock);
+        services.AddUserManagement(section);
+        foreach (var name in new[] { UserManagementAccessClient.HttpClientName, $"{UserManagementAccessClient.HttpClientName}.Token",
+            UserManagementTokenExchange.HttpClientName })
+            services.AddHttpClient(name).ConfigurePrimaryHttpMessageHandler(() => server);
+        return services;
     }
 
     public static string Token(string subject = "u1", string audience = "crm", string issuer = Authority, int minutes = 60, string client = "web") =>
