@@ -10,6 +10,9 @@ public sealed record AccessGrant(
 {
     private HashSet<string>? set;
 
+    // A with-expression copies the cached set, so new capabilities drop it.
+    public string[] Capabilities { get; init { field = value; set = null; } } = Capabilities;
+
     /// <summary>
     /// the ordinal set is built on the first call and reused; null Capabilities means none, and
     /// matching is case-sensitive

@@ -90,7 +90,7 @@ public sealed class CatalogBuilder
             var requirements = (item.EndpointMetadata ?? new List<object>()).OfType<Microsoft.AspNetCore.Authorization.IAuthorizationRequirementData>()
                 .SelectMany(data => data.GetRequirements()).ToArray();
             // Endpoints that need only system entry get no permission of their own.
-            if (requirements.OfType<SystemEntryRequirement>().Any()) continue;
+            if (requirements.OfType<SystemEntryRequirement>().Any() && !requirements.Any(r => r is CapabilityRequirement or PageActionRequirement)) continue;
             var keys = requirements.OfType<CapabilityRequirement>().SelectMany(r => r.Capabilities)
                 .Concat(requirements.OfType<PageActionRequirement>().SelectMany(r => r.Keys(System))).ToArray();
             // Endpoints guarded by capability or page-action requirements declare nothing. They

@@ -62,9 +62,10 @@ internal sealed class CatalogPublisher(IHttpClientFactory clients, IOptions<User
                 break;
             }
             catch (Exception exception) when (!stopping.IsCancellationRequested && (exception is HttpRequestException or IOException
-                or TimeoutException or InvalidDataException or JsonException))
+                or TimeoutException or TaskCanceledException or InvalidDataException or JsonException))
             {
                 logger.LogWarning(exception, "Unable to register the {System} catalog. Retrying.", app.System);
+                // A client timeout is a TaskCanceledException while stopping is not cancelled.
                 // The delay is a fixed 15 seconds with no backoff. Shutdown cancels the wait.
                 await Task.Delay(TimeSpan.FromSeconds(15), stopping);
             }

@@ -164,12 +164,14 @@ public class OutboundTests
     }
 
     [Fact]
-    public async Task Publisher_sends_the_catalog_file_and_retries_a_failed_answer()
+    public async Task Publisher_sends_the_catalog_file_and_retries_a_timeout_and_a_failed_answer()
     {
         var path = Path.GetTempFileName();
         File.WriteAllText(path, "{\"name\":\"from file\"}");
-        var puts = 0;
-        server.Answer = Broker(() => ++puts == 1 ? new(HttpStatusCode.BadGateway) : Server.Json(Registered));
+        var (calls, puts) = (0, 0);
+        var broker = Broker(() => ++puts == 1 ? new(HttpStatusCode.BadGateway) : Server.Json(Registered));
+        // The first token request times out, as HttpClient reports it.
+        server.Answer = request => ++calls == 1 ? throw new TaskCanceledException() : broker(request);
         await using var test = await TestApp.StartAsync(Settings([.. Publisher, "Publisher:CatalogPath=" + path]), server: server);
         await Published(test);
 

@@ -172,5 +172,9 @@ public class PipelineTests
         Assert.False(attribute.Allows("crm", ["crm.page.Orders.View", "crm.page.Invoices.approve"]));
         Assert.False(attribute.Allows(new DefaultHttpContext()));
         Assert.False(new DefaultHttpContext().HasPageAction(Pages.Orders, "View"));
+
+        var grant = new AccessGrant("u1", ["crm.entry"]);
+        Assert.True(grant.Has("crm.entry"));
+        Assert.False((grant with { Capabilities = [] }).Has("crm.entry"));
     }
 }
