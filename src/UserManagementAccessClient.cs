@@ -68,7 +68,7 @@ public sealed class UserManagementAccessClient(IHttpClientFactory clients, IMemo
         {
             using var response = await clients.CreateClient(HttpClientName).SendAsync(request);
             if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
-                return new(AccessOutcome.Denied);
+                return AccessDecision.Denied;
             response.EnsureSuccessStatusCode();
             var grant = await response.Content.ReadFromJsonAsync<AccessGrant>()
                 ?? throw new HttpRequestException("User Management returned no access grant.");
@@ -80,7 +80,7 @@ public sealed class UserManagementAccessClient(IHttpClientFactory clients, IMemo
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             logger.LogWarning(ex, "User Management grant was unavailable.");
-            return new(AccessOutcome.Unavailable);
+            return AccessDecision.Unavailable;
         }
     }
 

@@ -39,7 +39,7 @@ public static class UserManagementRegistration
         });
         services.AddHttpClient($"{UserManagementAccessClient.HttpClientName}.Token",
             client => client.Timeout = TimeSpan.FromSeconds(10));
-        services.AddHttpClient("Cyrodor.UserManagement.TokenExchange",
+        services.AddHttpClient(UserManagementTokenExchange.HttpClientName,
             client => client.Timeout = TimeSpan.FromSeconds(10));
         services.TryAddSingleton<UserManagementTokenExchange>();
         services.TryAddSingleton<UserManagementAccessClient>();
