@@ -29,7 +29,7 @@ public static class AppCatalog
 
         var builder = new CatalogBuilder(system, name) { AddRequiredActions = false };
         // the public static fields of an enum are its members, so each member name becomes a page
-        foreach (var page in enums.SelectMany(type => type.GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)))
+        foreach (var page in enums.SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
         {
             builder.Page(page.Name, null, null, null, 0, "View");
             foreach (var action in page.GetCustomAttribute<PageActionsAttribute>()?.Actions ?? [])

@@ -101,8 +101,8 @@ public sealed class CatalogBuilder
                 {
                     // A missing key such as "{System}.page.Orders.Approve" on a declared page
                     // Orders is declared as an action here, so it is not recorded.
-                    if (AddRequiredActions && !entries.ContainsKey(key) && PageAction(key) is var page && page is not null && pages.Contains(page.Value.Page))
-                    { Action(page.Value.Page, page.Value.Action); continue; }
+                    if (AddRequiredActions && !entries.ContainsKey(key) && PageAction(key) is { } page && pages.Contains(page.Page))
+                    { Action(page.Page, page.Action); continue; }
                     declared.Add($"{key} on {item.ControllerName}.{item.ActionName}");
                 }
                 continue;

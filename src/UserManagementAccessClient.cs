@@ -62,7 +62,7 @@ public sealed class UserManagementAccessClient(IHttpClientFactory clients, IMemo
     async Task<AccessDecision> FetchAsync(string key, string token)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get,
-            $"api/systems/{Uri.EscapeDataString(options.Value.System!)}/access");
+            $"api/systems/{Uri.EscapeDataString(options.Value.System)}/access");
         request.Headers.Authorization = new("Bearer", token);
         try
         {

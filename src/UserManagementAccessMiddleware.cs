@@ -69,8 +69,7 @@ public sealed class UserManagementAccessMiddleware(RequestDelegate next)
         }
 
         context.Features.Set<IAccessGrantFeature>(new AccessGrantFeature(grant));
-        var services = context.RequestServices.GetServices<IAccessGrantedHandler>();
-        foreach (var handler in services)
+        foreach (var handler in context.RequestServices.GetServices<IAccessGrantedHandler>())
         {
             // False ends the request, and later handlers and next are skipped.
             if (!await handler.OnGrantedAsync(context, grant))

@@ -33,7 +33,7 @@ public sealed class UserManagementDirectory(
 
         // The capability is escaped so characters such as & or = stay inside the single query
         // value.
-        var path = $"api/systems/{Uri.EscapeDataString(settings.System!)}/holders?" +
+        var path = $"api/systems/{Uri.EscapeDataString(settings.System)}/holders?" +
             $"capability={Uri.EscapeDataString(capability)}";
         using var request = new HttpRequestMessage(HttpMethod.Get, path);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer",
@@ -49,5 +49,5 @@ public sealed class UserManagementDirectory(
     public Task<CapabilityHolders> PageActionHoldersAsync<TPage, TAction>(TPage page, TAction action,
         CancellationToken cancellation = default)
         where TPage : struct, Enum where TAction : struct, Enum =>
-        HoldersAsync(PermissionKeys.Page(options.Value.System!, page, action), cancellation);
+        HoldersAsync(PermissionKeys.Page(options.Value.System, page, action), cancellation);
 }

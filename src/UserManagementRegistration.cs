@@ -30,7 +30,7 @@ public static class UserManagementRegistration
         {
             // The trailing slash makes relative paths such as api/systems/... append to ServiceUrl
             // instead of replacing its last segment.
-            client.BaseAddress = new(settings.ServiceUrl!.TrimEnd('/') + "/");
+            client.BaseAddress = new(settings.ServiceUrl.TrimEnd('/') + "/");
             client.Timeout = TimeSpan.FromSeconds(5);
         }).ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
         {
@@ -54,7 +54,7 @@ public static class UserManagementRegistration
         IConfiguration section, Action<JwtBearerOptions>? configure = null, string scheme = JwtBearerDefaults.AuthenticationScheme)
     {
         var settings = Read(section);
-        var authority = settings.Authority!.TrimEnd('/');
+        var authority = settings.Authority.TrimEnd('/');
         return builder.AddJwtBearer(scheme, options =>
         {
             options.Authority = authority;
