@@ -11,7 +11,7 @@ internal static class ServiceAccountToken
     {
         // This named client has no base address, so the token endpoint under Authority is called
         // by absolute URL. Its timeout is 10 seconds.
-        using var response = await clients.CreateClient($"{UserManagementAccessClient.HttpClientName}.Token").PostAsync(
+        using var response = await clients.CreateClient(CatalogPublisher.TokenClientName).PostAsync(
             $"{settings.Authority.TrimEnd('/')}/protocol/openid-connect/token",
             new FormUrlEncodedContent(new Dictionary<string, string>
             {

@@ -37,7 +37,7 @@ public static class UserManagementRegistration
             AllowAutoRedirect = false,
             UseCookies = false
         });
-        services.AddHttpClient($"{UserManagementAccessClient.HttpClientName}.Token",
+        services.AddHttpClient(CatalogPublisher.TokenClientName,
             client => client.Timeout = TimeSpan.FromSeconds(10));
         services.AddHttpClient(UserManagementTokenExchange.HttpClientName,
             client => client.Timeout = TimeSpan.FromSeconds(10));
