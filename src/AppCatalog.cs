@@ -31,7 +31,7 @@ public static class AppCatalog
         // the public static fields of an enum are its members, so each member name becomes a page
         foreach (var page in enums.SelectMany(type => type.GetFields(BindingFlags.Public | BindingFlags.Static)))
         {
-            builder.Page(page.Name, null, null, null, 0, "View");
+            builder.Page(page.Name);
             foreach (var action in page.GetCustomAttribute<PageActionsAttribute>()?.Actions ?? [])
                 if (action != "View")
                     builder.Action(page.Name, action);

@@ -74,7 +74,7 @@ public sealed class CatalogBuilder
         // through Page.
         if (!pages.Contains(page) || ActionNames?.Contains(action) == false) throw new InvalidDataException($"Unknown page or action: {page}/{action}.");
         var module = entries[PermissionKeys.Open(System, page)].Module;
-        return Add(new CatalogPermission(PermissionKeys.Page(System, page, action), Humanize(page) + " · " + (label ?? Humanize(action)), module, page, Entry, new PermissionPresentation("action", PermissionKeys.Open(System, page), null, label ?? Humanize(action), 0, true), null));
+        return Add(new CatalogPermission(PermissionKeys.Page(System, page, action), Humanize(page) + " · " + (label ?? Humanize(action)), module, page, Entry, new PermissionPresentation("action", PermissionKeys.Open(System, page), null, label ?? Humanize(action)), null));
     }
 
     /// <summary>
