@@ -8,7 +8,7 @@ namespace Cyrodor.UserManagement.AspNetCore;
 
 /// <summary>
 /// The one access-acquisition step for the whole pipeline — each host registers it ahead of
-/// <c>UseAuthorization()</c>. Acquisition makes exactly one presenter call, carrying the presented token; on
+/// <c>UseAuthorization()</c>. Acquisition makes exactly one User Management call, carrying the presented token; on
 /// success the grant is attached for the whole pipeline, otherwise the request is challenged or answered with
 /// 403 or 503, and <c>CapabilityHandler</c> denies every capability for a request without a grant.
 /// </summary>
@@ -37,8 +37,8 @@ public sealed class UserManagementAccessMiddleware(RequestDelegate next)
             return;
         }
 
-        // The single presenter call for the request. Each non-granted outcome ends the pipeline
-        // here without calling next.
+        // The single User Management call for the request. Each non-granted outcome ends the
+        // pipeline here without calling next.
         var decision = await client.GetAsync(context.User, token, context.RequestAborted);
         AccessGrant grant;
         switch (decision.Outcome)

@@ -18,7 +18,7 @@ public static class UserManagementHttpContextExtensions
         context.Features.Get<IAccessGrantFeature>()?.Grant;
 
     /// <summary>
-    /// Does this request carry the page and action under the resolved client? Never
+    /// Does this request carry the page and action under the configured system? Never
     /// true once resolution has failed or never ran.
     /// </summary>
     public static bool HasPageAction(this HttpContext context, object page, object action)
@@ -33,7 +33,7 @@ public static class UserManagementHttpContextExtensions
     }
 
     /// <summary>
-    /// The client those permission grants are resolved under.
+    /// The system those permission grants are resolved under.
     /// </summary>
     internal static string UserManagementSystem(this HttpContext context) =>
         context.RequestServices.GetRequiredService<IOptions<UserManagementOptions>>().Value.System;
