@@ -9,7 +9,7 @@ namespace Cyrodor.UserManagement.AspNetCore;
 public readonly record struct PageAction(string Page, string Action)
 {
     /// <summary>
-    /// A page and action named with the project's own constants: the margin lint can
+    /// A page and action named with the project's own constants: an analyzer can
     /// tell whether those exist, string literals it cannot see through.
     /// </summary>
     public static PageAction Of(object page, object action) =>

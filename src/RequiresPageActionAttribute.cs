@@ -55,9 +55,9 @@ public sealed class RequiresPageActionAttribute : Attribute, IAuthorizationRequi
     }
 
     /// <summary>
-    /// The verifiable half of a GraphQL margin: does the request carry enough pages
+    /// The verifiable half of a GraphQL field: does the request carry enough pages
     /// to run this member, read from the resolved grant. Unresolved grants refuse, a
-    /// margin this service's grant makes no sense of must not be walked in.
+    /// field this service's grant makes no sense of must not be walked in.
     /// </summary>
     public bool Allows(HttpContext context)
     {
